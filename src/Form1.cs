@@ -390,7 +390,7 @@ namespace FelicaTest
 		{
 			Boolean ok = false;
 			// The library gets a pointer with no length, so the text must fit in these 40 bytes;
-			// all 40 are converted, trailing zeros included.
+			// the trailing zeros are trimmed, since the debug box ends its text at a NUL.
 			Byte[] bytes = new Byte[40];
 
 			fixed( Byte* p = &bytes[0] )
@@ -405,7 +405,7 @@ namespace FelicaTest
 				return false;
 			}
 
-			PrintMessage("Version: {0}",ConvertBytesToStr(bytes,bytes.Length));
+			PrintMessage("Version: {0}",ConvertBytesToStr(bytes,bytes.Length).TrimEnd('\0'));
 
 			return true;
 
@@ -430,7 +430,7 @@ namespace FelicaTest
 				return false;
 			}
 
-			PrintMessage("Copyright: {0}",ConvertBytesToStr(bytes,bytes.Length));
+			PrintMessage("Copyright: {0}",ConvertBytesToStr(bytes,bytes.Length).TrimEnd('\0'));
 
 			return true;
 		}
