@@ -1641,7 +1641,13 @@ namespace FelicaTest
 				if( itemHolder.ContainsKey(id) )
 				{
 					buttonRegister.Enabled = false;
-					DealEvent((Item)itemHolder[id]);
+					// As in PollingWorker, the worker is handed this card's start program.
+					if( ((Item)itemHolder[id]).programStart != "" )
+					{
+						currentProgram = ((Item)itemHolder[id]).programStart;
+						currentOptions = ((Item)itemHolder[id]).optionsStart;
+						DealEvent((Item)itemHolder[id]);
+					}
 				}
 				else
 				{
