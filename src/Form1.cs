@@ -333,13 +333,14 @@ namespace FelicaTest
 			catch(Exception e)
 			{
 				PrintMessage(e.ToString());
+				extProcess = null;
 			}
 			finally
 			{
-				if( extProcess != null )
+				// Kill is reached on abort as well as on error, so the external program's lifetime
+				// follows the worker's; a program that never started or already ended is left alone.
+				if( extProcess != null && !extProcess.HasExited )
 				{
-					// Kill is reached on abort as well as on error, so the external program's
-					// lifetime follows the worker's.
 					extProcess.Kill();
 				}
 
