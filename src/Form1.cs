@@ -317,7 +317,15 @@ namespace FelicaTest
 					{
 						extProcess.StartInfo.Arguments = extProcess.StartInfo.Arguments + " " + option;
 					}
-					extProcess.Start();
+					// An abort waits until a finally block has run, so it cannot land inside Start
+					// and leave a started program that the finally below does not see.
+					try
+					{
+					}
+					finally
+					{
+						extProcess.Start();
+					}
 				}
 
 				// The worker stays alive only so that aborting it runs the finally block, which
@@ -333,15 +341,22 @@ namespace FelicaTest
 			catch(Exception e)
 			{
 				PrintMessage(e.ToString());
-				extProcess = null;
 			}
 			finally
 			{
 				// Kill is reached on abort as well as on error, so the external program's lifetime
-				// follows the worker's; a program that never started or already ended is left alone.
-				if( extProcess != null && !extProcess.HasExited )
+				// follows the worker's. The abort can land before Start or inside this catch, and
+				// HasExited and Kill throw on a program that never started or has just ended, so
+				// such a program is left alone.
+				try
 				{
-					extProcess.Kill();
+					if( extProcess != null && !extProcess.HasExited )
+					{
+						extProcess.Kill();
+					}
+				}
+				catch(InvalidOperationException)
+				{
 				}
 
 				extThread.Abort();

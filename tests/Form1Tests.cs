@@ -293,6 +293,22 @@ public class Form1Tests : IDisposable
 	}
 
 	[Fact]
+	public void SingleRead_QuickPairsWithAStartProgramThatCannotStart_LeaveTheWindowOpen()
+	{
+		WriteItemsFile("card\t/nonexistent/program\t\t\t");
+		Form1 form = Connected();
+		for (int i = 0; i < 30; i++)
+		{
+			Present(CardA);
+			Click(form, "buttonRead");
+			TakeOff();
+			Click(form, "buttonRead");
+		}
+		Pause();
+		Assert.False(form.IsDisposed);
+	}
+
+	[Fact]
 	public void ContinuousRead_StartsAndStopsTheCardsPrograms()
 	{
 		WriteItemsFile("card\t/bin/sleep\t302\t/bin/sleep\t303");
