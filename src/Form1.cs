@@ -1940,8 +1940,20 @@ namespace FelicaTest
 			// The message is used as a format string, so braces in text such as exception output
 			// make Format throw unless args are passed.
 			String message = String.Format(m, args);
-			// New messages go on top. This touches a control directly, and it is also reached from
-			// the polling and event worker threads.
+			// Only the UI thread may change the control, so a message from the polling or event
+			// worker is handed to it in order, without waiting; once the window is gone it is dropped.
+			if( textBoxDebug.InvokeRequired )
+			{
+				try
+				{
+					textBoxDebug.BeginInvoke(new MethodInvoker(delegate { PrintMessage("{0}", message); }));
+				}
+				catch(InvalidOperationException)
+				{
+				}
+				return;
+			}
+			// New messages go on top.
 			textBoxDebug.Text = message + "\r\n" + textBoxDebug.Text;
 		}
 

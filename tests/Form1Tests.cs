@@ -313,21 +313,32 @@ public class Form1Tests : IDisposable
 	{
 		WriteItemsFile("card\t/bin/sleep\t302\t/bin/sleep\t303");
 		Form1 form = Connected();
+		// What the polling thread prints reaches the debug box on the UI thread alone, which
+		// paints it.
+		Thread ui = Thread.CurrentThread;
+		Boolean changedOnAnotherThread = false;
+		form.Controls["textBoxDebug"].TextChanged += delegate { changedOnAnotherThread |= Thread.CurrentThread != ui; };
 		Click(form, "buttonReadStart");
 		Assert.False(Enabled(form, "buttonReadStart"));
 		Assert.True(Enabled(form, "buttonReadStop"));
 
 		Present(CardA);
 		Assert.True(WaitFor(() => Text(form, "textBoxId") == IdA));
+		Assert.True(WaitFor(() => Text(form, "textBoxDebug").Contains("CardId: " + IdA)));
 		Pause();
 		Assert.Equal(1, Running("302"));
 
-		TakeOff();
-		Assert.True(WaitFor(() => Running("302") == 0 && Running("303") == 1));
-		Assert.Equal("No Card", Text(form, "textBoxId"));
+		// Each removal and presentation swaps the programs.
+		for (int i = 0; i < 10; i++)
+		{
+			TakeOff();
+			Assert.True(WaitFor(() => Running("302") == 0 && Running("303") == 1));
+			Assert.Equal("No Card", Text(form, "textBoxId"));
 
-		Present(CardA);
-		Assert.True(WaitFor(() => Running("303") == 0 && Running("302") == 1));
+			Present(CardA);
+			Assert.True(WaitFor(() => Running("303") == 0 && Running("302") == 1));
+		}
+		Assert.False(changedOnAnotherThread);
 
 		Click(form, "buttonReadStop");
 		Assert.True(Enabled(form, "buttonReadStart"));
