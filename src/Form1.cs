@@ -358,6 +358,12 @@ namespace FelicaTest
 				catch(InvalidOperationException)
 				{
 				}
+				// The next event makes a new Process, so this one's handle is released here.
+				if( extProcess != null )
+				{
+					extProcess.Dispose();
+					extProcess = null;
+				}
 
 				extThread.Abort();
 				extThread = null;
@@ -592,8 +598,8 @@ namespace FelicaTest
 				PrintMessage("CardId: {0}",BitConverter.ToInt64(card_idm,0));
 				PrintMessage("CardPm: {0}",BitConverter.ToInt64(card_pmm,0));
 				PrintMessage("カード枚数: {0}",number_of_cards);
-				// A negative Int64 from an IDm with the top bit set falls into the callers' "no
-				// card" branch, just like the -1 failure value.
+				// An IDm with the top bit set gives a negative Int64, which callers take as a new
+				// card; only an IDm that decodes to -1 reads as the failure value.
 				return BitConverter.ToInt64(card_idm,0);
 			}
 		}
@@ -650,15 +656,17 @@ namespace FelicaTest
 				while(true)
 				{
 					id = Polling();
-					// Positive id means a new card, 0 means the same card as before, and a
-					// negative value means no card or a polling failure.
-					if( id > 0 )
+					// 0 means the same card as before, -1 means no card or a polling failure, and
+					// any other value, negative ones included, is a new card. Controls belong to
+					// the UI thread, so they are changed through Invoke, which waits until the
+					// change is made.
+					if( id != 0 && id != -1 )
 					{
-						textBoxId.Text = id.ToString();
+						textBoxId.Invoke(new MethodInvoker(delegate { textBoxId.Text = id.ToString(); }));
 
 						if( itemHolder.ContainsKey(id) )
 						{
-							buttonRegister.Enabled = false;
+							buttonRegister.Invoke(new MethodInvoker(delegate { buttonRegister.Enabled = false; }));
 
 							// A removal program left running from the previous card is stopped
 							// before any start program for this card is launched, because
@@ -707,7 +715,7 @@ namespace FelicaTest
 								eventWorkingEnd = false;
 							}
 
-							buttonRegister.Enabled = true;
+							buttonRegister.Invoke(new MethodInvoker(delegate { buttonRegister.Enabled = true; }));
 						}
 					}
 					else if( id == 0 )
@@ -715,7 +723,7 @@ namespace FelicaTest
 					}
 					else
 					{
-						textBoxId.Text = "No Card";
+						textBoxId.Invoke(new MethodInvoker(delegate { textBoxId.Text = "No Card"; }));
 
 						// The start program's worker is stopped only when the card that launched
 						// it had a start program, which mirrors the condition used when it was
@@ -740,7 +748,7 @@ namespace FelicaTest
 								eventWorkingEnd = true;
 							}
 						}
-						buttonRegister.Enabled = false;
+						buttonRegister.Invoke(new MethodInvoker(delegate { buttonRegister.Enabled = false; }));
 					}
 
 					// One poll every 250 ms; each empty poll also reaches the reader, so a shorter
@@ -779,8 +787,10 @@ namespace FelicaTest
 			{
 				// Abort takes effect inside the polling loop, and its ThreadAbortException is
 				// caught there; a program it launched keeps running until the event worker is
-				// stopped.
+				// stopped. Join waits until a poll inside the library has returned, so the reader
+				// is not closed under it.
 				rxThread.Abort();
+				rxThread.Join();
 				rxThread = null;
 			}
 		}
@@ -1647,7 +1657,8 @@ namespace FelicaTest
 			long id = 0;
 
 			id = Polling();
-			if( id > 0 )
+			// As in PollingWorker, only 0 and -1 are not a new card.
+			if( id != 0 && id != -1 )
 			{
 				textBoxId.Text = id.ToString();
 
@@ -1716,9 +1727,13 @@ namespace FelicaTest
 			}
 			else
 			{
-				// Throws if the box holds non-numeric text such as "No Card"; the register button
-				// is disabled in that state.
-				long l = long.Parse(id);
+				// The box can be edited, so text that is no decimal ID is refused.
+				long l;
+				if( !long.TryParse(id, out l) )
+				{
+					PrintMessage("Error: IDが正しくありません．");
+					return;
+				}
 				PrintMessage("IDを登録しました．");
 
 				// A new entry starts with empty programs and options until it is edited by
@@ -1747,12 +1762,11 @@ namespace FelicaTest
 		//---------------------------------------------------------------
 		private void listBoxRegistedId_DoubleClick(object sender, System.EventArgs e)
 		{
-			if( ((String)listBoxRegistedId.SelectedItem) == null )
+			// The blank placeholder entry that the list starts with is no ID, so it opens nothing.
+			if( String.IsNullOrEmpty((String)listBoxRegistedId.SelectedItem) )
 			{
 				return;
 			}
-			// The selected text must be a decimal ID; the blank placeholder entry makes long.Parse
-			// throw.
 			long id = long.Parse((String)listBoxRegistedId.SelectedItem);
 			Item item = null;
 
@@ -2059,12 +2073,11 @@ namespace FelicaTest
 			if( e.KeyCode == Keys.Delete )
 			{
 				int index = listBoxRegistedId.SelectedIndex;
-				if( index < 0 )
+				// The blank placeholder entry is no ID, so it stays.
+				if( index < 0 || String.IsNullOrEmpty((String)listBoxRegistedId.Items[index]) )
 				{
 					return;
 				}
-				// The selected text is parsed before the null check, so the blank placeholder
-				// entry throws here.
 				long id = long.Parse( (String)listBoxRegistedId.Items[index] );
 				// The entry is removed from the table and the list together so that SaveItems does
 				// not write it back.

@@ -252,6 +252,12 @@ public class Form1Tests : IDisposable
 		Assert.Equal("No Card", Text(form, "textBoxId"));
 		Assert.False(Enabled(form, "buttonRegister"));
 		Assert.Equal(debug, Text(form, "textBoxDebug"));
+
+		// An IDm whose last byte has the top bit set reads as a negative ID, and is a card all the same.
+		Present("01020304050607F8");
+		Click(form, "buttonRead");
+		Assert.Equal("-574483808854539775", Text(form, "textBoxId"));
+		Assert.True(Enabled(form, "buttonRegister"));
 	}
 
 	[Fact]
@@ -313,11 +319,12 @@ public class Form1Tests : IDisposable
 	{
 		WriteItemsFile("card\t/bin/sleep\t302\t/bin/sleep\t303");
 		Form1 form = Connected();
-		// What the polling thread prints reaches the debug box on the UI thread alone, which
-		// paints it.
+		// What the polling thread prints or shows reaches the boxes on the UI thread alone, which
+		// paints them.
 		Thread ui = Thread.CurrentThread;
 		Boolean changedOnAnotherThread = false;
 		form.Controls["textBoxDebug"].TextChanged += delegate { changedOnAnotherThread |= Thread.CurrentThread != ui; };
+		form.Controls["textBoxId"].TextChanged += delegate { changedOnAnotherThread |= Thread.CurrentThread != ui; };
 		Click(form, "buttonReadStart");
 		Assert.False(Enabled(form, "buttonReadStart"));
 		Assert.True(Enabled(form, "buttonReadStop"));
@@ -378,6 +385,11 @@ public class Form1Tests : IDisposable
 	public void EditDialog_OkIsSavedAndReloadedAndCancelKeepsTheItem()
 	{
 		Form1 form = Connected();
+		// The blank entry that the list starts with is no registration: a double-click opens nothing.
+		Registered(form).SelectedIndex = 0;
+		Raise(Registered(form), "OnDoubleClick", EventArgs.Empty);
+		Assert.Equal(new Object[] { "" }, Ids(form));
+
 		Present(CardA);
 		Click(form, "buttonRead");
 		Click(form, "buttonRegister");
@@ -415,8 +427,15 @@ public class Form1Tests : IDisposable
 	[Fact]
 	public void DeleteKey_RemovesTheRegistrationSoThatItIsNotSaved()
 	{
-		WriteItemsFile("card\t\t\t\t");
+		// The blank entry that the list starts with is no registration and stays.
 		Form1 form = Open();
+		Registered(form).SelectedIndex = 0;
+		Raise(Registered(form), "OnKeyDown", new KeyEventArgs(Keys.Delete));
+		Assert.Equal(new Object[] { "" }, Ids(form));
+		form.Close();
+
+		WriteItemsFile("card\t\t\t\t");
+		form = Open();
 		Registered(form).SelectedIndex = 0;
 		Raise(Registered(form), "OnKeyDown", new KeyEventArgs(Keys.Delete));
 		Assert.Empty(Ids(form));
