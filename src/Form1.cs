@@ -347,20 +347,20 @@ namespace FelicaTest
 				// Kill is reached on abort as well as on error, so the external program's lifetime
 				// follows the worker's. The abort can land before Start or inside this catch, and
 				// HasExited and Kill throw on a program that never started or has just ended, so
-				// such a program is left alone.
-				try
-				{
-					if( extProcess != null && !extProcess.HasExited )
-					{
-						extProcess.Kill();
-					}
-				}
-				catch(InvalidOperationException)
-				{
-				}
-				// The next event makes a new Process, so this one's handle is released here.
+				// such a program is left alone. The next event makes a new Process, so this one's
+				// handle is released here.
 				if( extProcess != null )
 				{
+					try
+					{
+						if( !extProcess.HasExited )
+						{
+							extProcess.Kill();
+						}
+					}
+					catch(InvalidOperationException)
+					{
+					}
 					extProcess.Dispose();
 					extProcess = null;
 				}
