@@ -1928,10 +1928,9 @@ namespace FelicaTest
 				return;
 			}
 
-			// Error code 157 is the reader's "card not found" code, so an empty reader during
-			// polling returns here without logging, which keeps the debug box from filling every
-			// 250 ms.
-			if(rw_error_type == 157 ) { return; }
+			// An empty reader during polling reports "card not found", so it returns here without
+			// logging, which keeps the debug box from filling every 250 ms.
+			if(rw_error_type == FelicaRWErrors.RW_CARD_NOT_FOUND ) { return; }
 
 			PrintMessage("Error:エラー情報は以下のとおりです");
 
