@@ -798,10 +798,9 @@ namespace FelicaTest
 		//---------------------------------------------------------------
 		// さまざまなFelicaのエラーメッセージ文字列取得
 		//---------------------------------------------------------------
-		private String GetFelicaErrorMessage(Int32 id)
+		private String GetFelicaErrorMessage(Int32 errorType)
 		{
 			string message = "";
-			Int32 errorType = id;
 
 			switch(errorType)
 			{
@@ -1063,10 +1062,9 @@ namespace FelicaTest
 		//---------------------------------------------------------------
 		// さまざまなFelica-RWのエラーメッセージ文字列取得
 		//---------------------------------------------------------------
-		private String GetFelicaRwErrorMessage(Int32 id)
+		private String GetFelicaRwErrorMessage(Int32 errorType)
 		{
 			string message = "";
-			Int32 errorType = id;
 
 			switch(errorType)
 			{
