@@ -1807,7 +1807,7 @@ namespace FelicaTest
 
 				登録idTAB名称TAB起動時プログラムTAB起動時オプション(&で区切る)TAB終了時プログラムTAB終了時オプション(&で区切る)
 			*/
-			StreamWriter sr = new StreamWriter(itemFileName, false);	//UTF-8
+			StreamWriter sw = new StreamWriter(itemFileName, false);	//UTF-8
 			try
 			{
 				foreach( Item item in itemHolder.Values )
@@ -1843,7 +1843,7 @@ namespace FelicaTest
 					// reload.
 					String line = String.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}", item.id, item.name, item.programStart, opsStart, item.programEnd, opsEnd );
 
-					sr.WriteLine( line );
+					sw.WriteLine( line );
 				}
 			}
 			catch( Exception e )
@@ -1852,7 +1852,7 @@ namespace FelicaTest
 			}
 			// Close runs after the catch, so lines written before an error are still flushed to
 			// the file.
-			sr.Close();
+			sw.Close();
 		}
 
 		//---------------------------------------------------------------
@@ -2027,17 +2027,17 @@ namespace FelicaTest
 			Byte[][] buffer = new Byte[str.Length][];
 			Byte[] bytes = new Byte[str.Length];
 			char[] chars = str.ToCharArray(0, str.Length);
-			int kari = 0;
+			int offset = 0;
 			for( int i = 0 ; i < chars.Length ; i++ )
 			{
 				buffer[i] = BitConverter.GetBytes(chars[i]);
 
 				for( int j=0 ; j < buffer[i].Length - 1 ; j++)
 				{
-					bytes[kari+j] = buffer[i][j];
+					bytes[offset+j] = buffer[i][j];
 				}
 
-				kari = kari + buffer[i].Length - 1;
+				offset = offset + buffer[i].Length - 1;
 			}
 			return bytes;
 		}
